@@ -1,5 +1,6 @@
-// The host's part: BepInEx loading the plug-in, and the game hosting a level with one Coil-Head
-// that typed commands drive, one a line on standard input (see README).
+// The host's part: BepInEx loading the plug-in, and the game hosting or joining a level with one
+// Coil-Head that typed commands drive, one a line on standard input (see README).
+// Arguments: host [PORT] (the default) or client [PORT]; the port defaults to 7777.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -15,8 +16,12 @@ public static class Program
     public static void Main(string[] args)
     {
         var plugin = new GameObject("BepInEx").AddComponent<Plugin>();
-        NetworkManager.Singleton.StartHost();
         var level = new Level(plugin.Config);
+        int port = args.Length > 1 ? int.Parse(args[1], CultureInfo.InvariantCulture) : 7777;
+        if (args.Length > 0 && args[0] == "client")
+            NetworkManager.Singleton.StartClient(port);
+        else
+            NetworkManager.Singleton.StartHost(port);
         string line;
         while ((line = Console.ReadLine()) != null)
             level.Do(line);
@@ -34,6 +39,7 @@ public class Level
     public readonly Dictionary<string, PlayerControllerB> Players = new Dictionary<string, PlayerControllerB>();
     private readonly ConfigFile _config;
     private readonly StartOfRound _round = new GameObject("StartOfRound").AddComponent<StartOfRound>();
+    private readonly GameNetworkManager _game = new GameObject("GameNetworkManager").AddComponent<GameNetworkManager>();
 
     public Level(ConfigFile config)
     {
@@ -77,6 +83,7 @@ public class Level
         Coil.Update();
     }
 
+    // Network messages are handled between commands, never during one.
     public void Do(string line)
     {
         string[] w = line.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
@@ -84,7 +91,10 @@ public class Level
         {
             if (w.Length == 0)
                 return;
-            if (!Run(w))
+            bool read;
+            lock (NetworkManager.Singleton.Sync)
+                read = Run(w);
+            if (!read)
                 Console.WriteLine("cannot read: " + line);
         }
         catch (Exception e) when (e is FormatException || e is InvalidCastException || e is KeyNotFoundException || e is OverflowException)
@@ -124,6 +134,10 @@ public class Level
                 return true;
             case "status" when w.Length == 1:
                 Status();
+                return true;
+            case "leave" when w.Length == 1:
+                _game.SetInstanceValuesBackToDefault();
+                NetworkManager.Singleton.Shutdown();
                 return true;
         }
         return false;

@@ -1,5 +1,6 @@
 // Stand-in for the LethalNetworkAPI library: typed messages between the server and its clients,
-// carried as named text messages by the network manager, and the network-start event.
+// carried as named text messages by the network manager (so across processes), and the
+// network-start event.
 using System;
 using System.Globalization;
 using Unity.Netcode;
@@ -52,12 +53,13 @@ namespace LethalNetworkAPI.Utils
 {
     public static class LNetworkUtils
     {
-        // Raised with true when this process starts hosting.
+        // Raised with true when this process starts hosting, with false once it has joined a host.
         public static event Action<bool> OnNetworkStart;
 
         static LNetworkUtils()
         {
             NetworkManager.Singleton.OnServerStarted += () => OnNetworkStart?.Invoke(true);
+            NetworkManager.Singleton.OnClientConnectedCallback += _ => OnNetworkStart?.Invoke(false);
         }
 
         public static bool IsConnected => NetworkManager.Singleton.IsListening;

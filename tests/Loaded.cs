@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using EnhancedCoilhead;
 using Unity.Netcode;
 using UnityEngine;
@@ -23,8 +25,15 @@ namespace EnhancedCoilhead.Tests
             Directory.SetCurrentDirectory(Folder);
             Console.SetOut(TextWriter.Synchronized(Console_));
             Plugin = new GameObject("BepInEx").AddComponent<Plugin>();
-            NetworkManager.Singleton.StartHost();
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            Port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            NetworkManager.Singleton.StartHost(Port);
         }
+
+        // Where this test process hosts, for clients to join.
+        public static int Port { get; }
 
         public static Plugin Plugin { get; }
 
