@@ -33,20 +33,14 @@ namespace Unity.Netcode
         // Raised on a client once it has connected and has its id.
         public event Action<ulong> OnClientConnectedCallback;
 
-        // Hosting with no port takes no clients.
-        public void StartHost()
-        {
-            IsServer = true;
-            IsListening = true;
-            LocalClientId = ServerClientId;
-            OnServerStarted?.Invoke();
-        }
-
         public void StartHost(int port)
         {
             _listener = new TcpListener(IPAddress.Loopback, port);
             _listener.Start();
-            StartHost();
+            IsServer = true;
+            IsListening = true;
+            LocalClientId = ServerClientId;
+            OnServerStarted?.Invoke();
             var listener = _listener;
             new Thread(() =>
             {
