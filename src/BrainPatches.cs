@@ -1,7 +1,4 @@
-using BepInEx;
-using BepInEx.Configuration;
 using HarmonyLib;
-using Unity.Netcode;
 using UnityEngine;
 
 namespace EnhancedCoilhead
