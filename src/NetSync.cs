@@ -1,7 +1,6 @@
 using System;
 using System.Globalization;
 using BepInEx.Configuration;
-using GameNetcodeStuff;
 using LethalNetworkAPI;
 using LethalNetworkAPI.Utils;
 using Unity.Netcode;
