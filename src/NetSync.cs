@@ -16,9 +16,6 @@ namespace EnhancedCoilhead
     // The host's game always decides.
     internal static class NetSync
     {
-        private const string ModName = "EnhancedCoilhead";
-        private const string ModVersion = "0.2.0";
-
         /// <summary>
         /// Payloads are strings, so the snapshot and noise messages carry their own text format.
         /// </summary>
@@ -56,7 +53,7 @@ namespace EnhancedCoilhead
             {
                 // The version is sent so the host can log a mismatch; values are still sent when
                 // versions differ.
-                _request.SendServer(ModVersion);
+                _request.SendServer(PluginInfo.VERSION);
                 Plugin.Log.LogInfo("[sync] connected: requested host config");
             }
             catch (Exception ex)
@@ -74,10 +71,10 @@ namespace EnhancedCoilhead
 
         private static void OnConfigRequest(string clientVersion, ulong sender)
         {
-            if (clientVersion != ModVersion)
+            if (clientVersion != PluginInfo.VERSION)
             {
                 Plugin.Log.LogWarning(
-                    $"[sync] client {sender} runs {ModName} {clientVersion}, host runs {ModVersion}");
+                    $"[sync] client {sender} runs {PluginInfo.NAME} {clientVersion}, host runs {PluginInfo.VERSION}");
             }
 
             try
