@@ -72,12 +72,11 @@ namespace EnhancedCoilhead
                       IL.ReplaceFloat(code, 9f, nameof(Tuning.MoveTime)), 1);
 
             // The cooldown Update sets before the RPC arrives.
-            const float syncCooldown = 11f;
             IL.Report("Update", "cooldown 11f (pre-RPC)",
-                      IL.ReplaceFloat(code, syncCooldown, nameof(Tuning.Cooldown)), 1);
+                      IL.ReplaceFloat(code, 11f, nameof(Tuning.Cooldown)), 1);
 
             // Every read of currentChaseSpeed is passed through Tuning.ChaseSpeed.
-            var getter = AccessTools.Field(typeof(SpringManAI), nameof(SpringManAI.currentChaseSpeed));
+            var field = AccessTools.Field(typeof(SpringManAI), nameof(SpringManAI.currentChaseSpeed));
             var method = AccessTools.Method(typeof(Tuning), nameof(Tuning.ChaseSpeed));
             int count = 0;
             // The call is inserted after the field load, taking the value and returning the tuned
@@ -85,7 +84,7 @@ namespace EnhancedCoilhead
             for (int i = 0; i < code.Count; i++)
             {
                 var ci = code[i];
-                if (ci.opcode != OpCodes.Ldfld || ci.operand != (object)getter)
+                if (ci.opcode != OpCodes.Ldfld || ci.operand != (object)field)
                     continue;
                 code.Insert(i + 1, new CodeInstruction(OpCodes.Call, method));
                 i++;
