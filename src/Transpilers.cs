@@ -120,8 +120,8 @@ namespace EnhancedCoilhead
             int count = 0;
             foreach (var ci in code)
             {
-                // 90 does not fit in the short form of Ldc_I4 with sign, so both encodings are
-                // checked.
+                // 90 fits the short form of Ldc_I4, but a compiler may use either, so both
+                // encodings are checked.
                 if (ci.opcode != OpCodes.Ldc_I4_S && ci.opcode != OpCodes.Ldc_I4)
                     continue;
                 // Replacement works on the int value; HitDamage must return int to keep the stack
