@@ -275,18 +275,16 @@ namespace EnhancedCoilhead
 
             // After a pause of over a second in re-targeting, or when the coil
             // changes owner, start over.
-            bool interval = now - _lastRetarget > 1f;
+            bool afterPause = now - _lastRetarget > 1f;
             _lastRetarget = now;
 
-            if (interval || owner != _lastOwner)
+            if (afterPause || owner != _lastOwner)
             {
                 _lastOwner = owner;
 
                 // Right after a chase started, hold nobody and let the scores
                 // decide; otherwise start by holding the owner's player.
                 bool newChase = c.IsServer && now - _chaseStartedAt < 1f;
-                // During the first second of a chase no player is held, so the scores pick the
-                // target.
                 _currentTarget = newChase ? null : PlayerByClientId(players, owner);
                 _lockUntil = _currentTarget != null ? now + Tuning.TargetHoldTime.Value : 0f;
                 if (Tuning.LogNoises.Value)
