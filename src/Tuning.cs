@@ -23,7 +23,7 @@ namespace EnhancedCoilhead {
   internal sealed class Setting<T> : SyncedSetting {
     public readonly ConfigEntry<T> Entry;
     T _override;
-    bool _has;
+    bool _hasOverride;
 
     public Setting(ConfigEntry<T> entry, bool synced) {
       Entry = entry;
@@ -34,20 +34,20 @@ namespace EnhancedCoilhead {
     /// <summary>
     /// The override wins while set; the user's config file is never overwritten by host values.
     /// </summary>
-    public T Value => _has ? _override : Entry.Value;
-    public override bool HasOverride => _has;
+    public T Value => _hasOverride ? _override : Entry.Value;
+    public override bool HasOverride => _hasOverride;
     public override string Serialize() => Convert.ToString(Entry.Value, CultureInfo.InvariantCulture);
     /// <summary>
-    /// A value that cannot be converted throws before _has is set, so a bad string leaves any
-    /// earlier override in place.
+    /// A value that cannot be converted throws before _hasOverride is set, so a bad string leaves
+    /// any earlier override in place.
     /// </summary>
     public override void SetOverride(string s) {
       // The host's snapshot is serialized with the invariant culture, so it must be
       // parsed with the same culture.
       _override = (T)Convert.ChangeType(s, typeof(T), CultureInfo.InvariantCulture);
-      _has = true;
+      _hasOverride = true;
     }
-    public override void ClearOverride() => _has = false;
+    public override void ClearOverride() => _hasOverride = false;
   }
 
   internal static class Tuning {
