@@ -470,12 +470,12 @@ namespace EnhancedCoilhead
 
         private void Hijack(SpringManAI c)
         {
-            var loop = c.searchForPlayers;
+            var search = c.searchForPlayers;
             // The vanilla search is stopped only once on taking over; inProgress is then left true
             // so the game does not restart it.
-            if (!_hijacked && loop.inProgress)
-                c.StopSearch(loop);
-            loop.inProgress = true;
+            if (!_hijacked && search.inProgress)
+                c.StopSearch(search);
+            search.inProgress = true;
             _hijacked = true;
             c.movingTowardsTargetPlayer = false;
         }
