@@ -5,7 +5,7 @@ using Xunit;
 
 namespace EnhancedCoilhead.Tests
 {
-    // The rules J2 to J7 rest on: patrol memory, noise thresholds, victim choice, audio bases.
+    // The rules the coil jobs rest on: patrol memory, noise thresholds, victim choice, audio bases.
     public class CoilRuleTests : CoilTest
     {
         private int Investigations(Action act)

@@ -4,11 +4,11 @@ using Xunit;
 
 namespace EnhancedCoilhead.Tests
 {
-    // J2 to J7: the loaded plug-in on the stand-in coil as the game drives it.
+    // The loaded plug-in on the stand-in coil as the game drives it, one test a job.
     public class CoilTests : CoilTest
     {
         [Fact]
-        public void J2_ConfigTunesSpeedsRangesTimesAndDamage()
+        public void ConfigTunesSpeedsRangesTimesAndDamage()
         {
             Set("Wander.WanderSpeed", "3");
             Do("wait 1");
@@ -34,7 +34,7 @@ namespace EnhancedCoilhead.Tests
         }
 
         [Fact]
-        public void J3_AudioMultipliersScaleTheCoilsSounds()
+        public void AudioMultipliersScaleTheCoilsSounds()
         {
             Set("Audio.VolumeMultiplier", "0.5");
             Set("Audio.AudibleDistanceMultiplier", "2");
@@ -44,7 +44,7 @@ namespace EnhancedCoilhead.Tests
         }
 
         [Fact]
-        public void J4_SmartPatrolSweepsEveryNodeBeforeRevisiting()
+        public void SmartPatrolSweepsEveryNodeBeforeRevisiting()
         {
             var goals = Goals(40f);
             Assert.Equal(8, goals.Take(8).Distinct().Count());
@@ -52,7 +52,7 @@ namespace EnhancedCoilhead.Tests
         }
 
         [Fact]
-        public void J5_AfterAChaseTheCoilChecksWhereItLastSawThePlayer()
+        public void AfterAChaseTheCoilChecksWhereItLastSawThePlayer()
         {
             Set("Wander.NoticeRange", "25");
             Set("Chase.LoseAggroTime", "2");
@@ -63,7 +63,7 @@ namespace EnhancedCoilhead.Tests
         }
 
         [Fact]
-        public void J6_ALoudEnoughNoiseSendsTheCoilToInvestigate()
+        public void ALoudEnoughNoiseSendsTheCoilToInvestigate()
         {
             Do("move b 40 40", "wait 0.2", "noise b 0.9 75", "wait 0.3");
             Assert.Equal(At(40, 40), Coil.destination);
@@ -71,7 +71,7 @@ namespace EnhancedCoilhead.Tests
         }
 
         [Fact]
-        public void J7_SmartTargetingPrefersAnIsolatedPlayerNotWatchingOverTheClosest()
+        public void SmartTargetingPrefersAnIsolatedPlayerNotWatchingOverTheClosest()
         {
             Do("move a 0 10", "move c 2 10", "move b 20 0", "look a on", "look c on", "wait 0.5");
             Assert.Equal(1, Coil.currentBehaviourStateIndex);

@@ -11,7 +11,7 @@ using Xunit.Sdk;
 
 namespace EnhancedCoilhead.Tests
 {
-    // J8 and J9 with two real peers: this test process hosts, the example joins as a client.
+    // Syncing with two real peers: this test process hosts, the example joins as a client.
     public class SyncTests : CoilTest
     {
         private sealed class Client : IDisposable
@@ -74,7 +74,7 @@ namespace EnhancedCoilhead.Tests
         }
 
         [Fact]
-        public void J8_AClientUsesTheHostsSyncedValuesUntilItLeaves()
+        public void AClientUsesTheHostsSyncedValuesUntilItLeaves()
         {
             using var client = new Client();
             client.Expect("applied host config (19 values)");
@@ -91,7 +91,7 @@ namespace EnhancedCoilhead.Tests
         }
 
         [Fact]
-        public void J9_AClientsVoiceAndDropsReachTheHostsCoilOtherNoisesDoNot()
+        public void AClientsVoiceAndDropsReachTheHostsCoilOtherNoisesDoNot()
         {
             using var client = new Client();
             client.Expect("applied host config");
